@@ -21,7 +21,12 @@ public sealed class MainFormTests : IDisposable
     private readonly List<string> madeFiles = [];
     private MainForm? form;
 
-    public MainFormTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+    public MainFormTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        // No test reads what an earlier one played.
+        foreach (var endpoint in new[] { Output, Headphones }) new WaveFileWriter(endpoint, new WaveFormat(48000, 16, 2)).Dispose();
+    }
 
     public void Dispose()
     {
