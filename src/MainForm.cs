@@ -122,8 +122,8 @@ public sealed class MainForm : Form
             statusLabel.Text = "未找到物理麦克风或完整的虚拟声卡对。";
             return;
         }
-        micBox.SelectedItem = micBox.Items.Cast<MMDevice>().First(d => d.FriendlyName == route.Microphone);
-        outputBox.SelectedItem = outputBox.Items.Cast<MMDevice>().First(d => d.FriendlyName == route.Speaker);
+        micBox.SelectedIndex = micBox.FindStringExact(route.Microphone);
+        outputBox.SelectedIndex = outputBox.FindStringExact(route.Speaker);
         statusLabel.Text = $"请在游戏中选择麦克风：{route.GameMicrophone}（{route.Driver}）";
     }
 
