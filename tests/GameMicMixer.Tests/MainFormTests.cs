@@ -120,7 +120,7 @@ public sealed class MainFormTests : IDisposable
             Assert.Contains("/ 00:05", Find<Label>("timeLabel").Text);
             Click(button);
             WaitForEnd();
-            using var monitored = new WaveFileReader(Headphones);
+            using var monitored = Played(Headphones);
             Assert.True(monitored.TotalTime < TimeSpan.FromSeconds(2), button);
         }
     }
@@ -225,13 +225,26 @@ public sealed class MainFormTests : IDisposable
         return path;
     }
 
+    // The monitor ends on its own thread, after the mix: its file is whole once its writer has
+    // closed, and until then its header gives no format.
+    private static WaveFileReader Played(string path)
+    {
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            try { return new WaveFileReader(path); }
+            catch (FormatException) when (clock.ElapsedMilliseconds < 3000) { Pump(50); }
+        }
+    }
+
     private static float Peak(string path)
     {
-        using var reader = new AudioFileReader(path);
+        using var reader = Played(path);
+        var samples = reader.ToSampleProvider();
         var buffer = new float[reader.WaveFormat.SampleRate];
         var peak = 0f;
         int read;
-        while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+        while ((read = samples.Read(buffer, 0, buffer.Length)) > 0)
             for (var index = 0; index < read; index++) peak = Math.Max(peak, Math.Abs(buffer[index]));
         return peak;
     }
