@@ -97,7 +97,7 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void A_sound_plays_into_the_output_and_the_monitor()
     {
-        Tone("Sounds", "test-tone.wav", 2, 0.4);
+        Tone("test-tone.wav", 2, 0.4);
         StartMutedRoute();
         Find<ListBox>("soundList").SelectedItem = "test-tone.wav";
         Click("playButton");
@@ -110,7 +110,7 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void Fade_out_and_stop_end_the_music_in_the_mix_and_the_monitor()
     {
-        Tone("Sounds", "test-tone.wav", 2, 5);
+        Tone("test-tone.wav", 2, 5);
         StartMutedRoute();
         Find<ListBox>("soundList").SelectedItem = "test-tone.wav";
         foreach (var button in new[] { "fadeButton", "stopMusicButton" })
@@ -151,7 +151,7 @@ public sealed class MainFormTests : IDisposable
         var empty = Path.Combine(Bin, "devices", "Capture", "Empty.wav");
         new WaveFileWriter(empty, new WaveFormat(16000, 16, 1)).Dispose();
         madeFiles.Add(empty);
-        Tone("Sounds", "three-channels.wav", 3, 0.2);
+        Tone("three-channels.wav", 3, 0.2);
         Open();
         var mic = Find<ComboBox>("micBox");
 
@@ -217,12 +217,11 @@ public sealed class MainFormTests : IDisposable
         while (clock.ElapsedMilliseconds < milliseconds) { Application.DoEvents(); Thread.Sleep(10); }
     }
 
-    private string Tone(string folder, string name, int channels, double seconds)
+    private void Tone(string name, int channels, double seconds)
     {
-        var path = Path.Combine(Bin, folder, name);
+        var path = Path.Combine(Bin, "Sounds", name);
         WaveFileWriter.CreateWaveFile16(path, new SignalGenerator(44100, channels) { Gain = 0.5 }.Take(TimeSpan.FromSeconds(seconds)));
         madeFiles.Add(path);
-        return path;
     }
 
     // The monitor ends on its own thread, after the mix: its file is whole once its writer has
