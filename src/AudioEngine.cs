@@ -15,12 +15,12 @@ public sealed class AudioEngine : IDisposable
     public void Start(MMDevice mic, MMDevice target)
     {
         // Tears down any previous session first; Dispose sets stopping, so it is cleared again
-        // before new handlers can fire.
+        // for the new session, and each handler checks that its device is still the current one.
         Dispose();
         stopping = false;
         try
         {
-            capture = new WasapiCapture(mic);
+            var nextCapture = capture = new WasapiCapture(mic);
             micBuffer = new BufferedWaveProvider(capture.WaveFormat)
             {
                 BufferDuration = TimeSpan.FromMilliseconds(300),
@@ -39,16 +39,16 @@ public sealed class AudioEngine : IDisposable
             };
             capture.RecordingStopped += (_, e) =>
             {
-                // Stops raised during our own teardown are ignored; only unexpected ones are
-                // reported.
-                if (!stopping) Failed?.Invoke(e.Exception?.Message ?? "麦克风采集已停止，请重新连接。");
+                // Stops raised during our own teardown, or posted late by an earlier session's
+                // devices, are ignored; only unexpected ones are reported.
+                if (!stopping && ReferenceEquals(capture, nextCapture)) Failed?.Invoke(e.Exception?.Message ?? "麦克风采集已停止，请重新连接。");
             };
             Mix = new MixSource(buffer.ToSampleProvider());
-            output = new WasapiOut(target, AudioClientShareMode.Shared, true, 60);
+            var nextOutput = output = new WasapiOut(target, AudioClientShareMode.Shared, true, 60);
             output.Init(Mix);
             output.PlaybackStopped += (_, e) =>
             {
-                if (!stopping) Failed?.Invoke(e.Exception?.Message ?? "输出已停止，请重新连接。");
+                if (!stopping && ReferenceEquals(output, nextOutput)) Failed?.Invoke(e.Exception?.Message ?? "输出已停止，请重新连接。");
             };
             capture.StartRecording();
             output.Play();

@@ -48,6 +48,10 @@ public sealed class AudioMonitor : IDisposable
         // Starting a new fade cancels any fade still running.
         fadeCancellation?.Cancel();
         var cancellation = fadeCancellation = new CancellationTokenSource();
+        // Taken here, as Stop may dispose the source while the fade runs; the last step is handed
+        // back to this thread, where a Play or Stop since then has cancelled it.
+        var token = cancellation.Token;
+        var context = SynchronizationContext.Current ?? new SynchronizationContext();
         _ = Task.Run(async () =>
         {
             try
@@ -56,13 +60,13 @@ public sealed class AudioMonitor : IDisposable
                 // 350 ms gives 25 ms steps.
                 for (var step = 13; step >= 0; step--)
                 {
-                    cancellation.Token.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
                     var current = volume;
                     if (current is not null) current.Volume = step / 14f;
-                    await Task.Delay(milliseconds / 14, cancellation.Token);
+                    await Task.Delay(milliseconds / 14, token);
                 }
                 // Stops the track once volume reaches zero.
-                Stop();
+                context.Post(_ => { if (!token.IsCancellationRequested) Stop(); }, null);
             }
             catch (OperationCanceledException) { }
         });

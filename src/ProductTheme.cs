@@ -71,7 +71,7 @@ public static class ProductTheme
             e.Graphics.FillRectangle(back, e.Bounds);
             // Text is inset 11 px and long names are cut with an ellipsis rather than wrapped.
             TextRenderer.DrawText(e.Graphics, list.GetItemText(list.Items[e.Index]), list.Font,
-                new Point(e.Bounds.Left + 11, e.Bounds.Top + 6), selected ? Color.White : Text,
+                Rectangle.FromLTRB(e.Bounds.Left + 11, e.Bounds.Top, e.Bounds.Right, e.Bounds.Bottom), selected ? Color.White : Text,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         };
     }

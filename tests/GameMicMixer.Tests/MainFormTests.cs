@@ -66,7 +66,10 @@ public sealed class MainFormTests : IDisposable
         Open();
         Find<ComboBox>("micBox").SelectedIndex = Find<ComboBox>("micBox").FindStringExact(Microphone);
         Click("startButton");
+        // Started again while running, as to switch devices: the old devices' stop is no failure.
+        Click("startButton");
         Pump(600);
+        Assert.StartsWith("路由运行中", Status);
         Click("stopButton");
         Assert.True(Peak(Output) > 0.3f);
     }
